@@ -1,0 +1,48 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace ESC_Toolset
+{
+    class winapi
+    {
+        /// <summary>
+        /// Returns IntPtr.Zero on failure; Marshal.GetLastWin32Error gives the reason.
+        /// </summary>
+        [DllImport("user32.dll", SetLastError = true)]
+        public static extern IntPtr RegisterDeviceNotification(
+            IntPtr hRecipient,
+            ref DEV_BROADCAST_DEVICEINTERFACE NotificationFilter,
+            uint Flags);
+        [DllImport("user32.dll", SetLastError = true)]
+        public static extern IntPtr FindWindow(
+            string lpClassName,
+            string lpWindowName);
+       
+        /// <summary>
+        /// With CharSet.Unicode this binds to CreateFileW, so lpFileName must hold the UTF-16 bytes
+        /// of the path ending in two zero bytes.
+        /// </summary>
+        [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Unicode)]
+        public static extern IntPtr CreateFile(
+            byte[] lpFileName, 
+            uint dwDesiredAccess,
+            uint dwShareMode,
+            IntPtr lpSecurityAttributes,
+            uint dwCreationDisposition, 
+            uint dwFlagsAndAttributes, 
+            IntPtr hTemplateFile);
+
+        /// <summary>
+        /// Every handle from CreateFile or CreateEvent needs one close.
+        /// </summary>
+        [DllImport("kernel32.dll")]
+        public static extern bool CloseHandle(IntPtr hObject);
+        [DllImport("kernel32.dll")]
+        public static extern uint GetLastError();
+        [DllImport("kernel32.dll")]
+        public static extern uint SetLastError(uint errorcode);
+        [DllImport("kernel32.dll", SetLastError = true)]
+        public static extern IntPtr CreateEvent(IntPtr lpEventAttributes, bool bManualReset, bool bInitialState, string lpName);
+    }
+
+}
