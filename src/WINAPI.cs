@@ -5,6 +5,16 @@ namespace ESC_Toolset
 {
     class winapi
     {
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        public struct DEV_BROADCAST_DEVICEINTERFACE
+        {
+            public int dbcc_size;
+            public int dbcc_devicetype;
+            public int dbcc_reserved;
+            public Guid dbcc_classguid;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 255)]
+            public string dbcc_name;
+        }
         /// <summary>
         /// Returns IntPtr.Zero on failure; Marshal.GetLastWin32Error gives the reason.
         /// </summary>
