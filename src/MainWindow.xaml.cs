@@ -35,7 +35,7 @@ namespace ESC_Toolset
 
         IntPtr wnd_proc(IntPtr hwnd, int msg, IntPtr wparam, IntPtr lparam, ref bool handled)
         {
-            if (msg == 0x0219 && (int)wparam == 0x8000 && stream == null)
+            if (msg == 0x0219 && wparam == 0x8000 && stream == null)
                 open(Marshal.PtrToStructure<winapi.DEV_BROADCAST_DEVICEINTERFACE>(lparam).dbcc_name);
             return IntPtr.Zero;
         }
